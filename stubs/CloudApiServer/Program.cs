@@ -38,7 +38,7 @@ internal static class Program
         public readonly Dictionary<string, int> Invoices = new();
     }
 
-    private sealed class Code { public string Value = "", Purpose = ""; public DateTime ExpiresUtc; public int AttemptsLeft = CodeAttempts; }
+    private sealed class Code { public string Value = ""; public DateTime ExpiresUtc; public int AttemptsLeft = CodeAttempts; }
 
     private sealed class Session
     {
@@ -231,7 +231,7 @@ internal static class Program
 
     private static void SendCode(User user, string purpose)
     {
-        user.Code = new Code { Value = Random.Next(0, 1_000_000).ToString("D6"), Purpose = purpose, ExpiresUtc = DateTime.UtcNow.AddMinutes(10) };
+        user.Code = new Code { Value = Random.Next(0, 1_000_000).ToString("D6"), ExpiresUtc = DateTime.UtcNow.AddMinutes(10) };
         Console.WriteLine("code " + user.Email + " " + purpose + " " + user.Code.Value);
     }
 
