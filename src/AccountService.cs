@@ -334,8 +334,7 @@ internal sealed class AccountService
             : "رمز التحقق غير صحيح أو انتهت صلاحيته. تحقق منه أو اطلب رمزًا جديدًا.",
         "code_attempts_exceeded" => "تجاوزت عدد المحاولات. اطلب رمزًا جديدًا.",
         "account_locked" => "تم إيقاف الحساب مؤقتًا بسبب محاولات متكررة. حاول بعد "
-            + (int)(Convert.ToInt32(ex.Body.TryGetValue("retryAfterSeconds", out var s) ? s : 900) is var secs
-                ? Math.Max(1, (secs + 59) / 60) : 1) + " دقيقة.",
+            + Math.Max(1, (Convert.ToInt32(ex.Body.TryGetValue("retryAfterSeconds", out var s) ? s : 900) + 59) / 60) + " دقيقة.",
         "session_revoked" or "unauthorized" or "refresh_invalid" or "refresh_reused" => "انتهت الجلسة. يُرجى تسجيل الدخول مرة أخرى.",
         "client_not_allowed" => "هذه النسخة من التطبيق غير مصرح لها بالاتصال بالخادم. يُرجى استخدام النسخة الرسمية.",
         "rate_limited" => "طلبات كثيرة خلال وقت قصير. حاول بعد قليل.",
