@@ -185,7 +185,7 @@ namespace TunerCRMApp
                 // with an error reply rather than after the user has picked a path.
                 var core = _web.CoreWebView2 ?? throw new InvalidOperationException("WebView2 is not ready");
 
-                // Name handling traced: "Invoice 12/3" becomes "Invoice 12-3" and then "Invoice
+                // Name handling: "Invoice 12/3" becomes "Invoice 12-3" and then "Invoice
                 // 12-3.pdf"; a null or blank name becomes "invoice.pdf"; "a.PDF" keeps its
                 // extension because the check ignores case.
                 string suggested = SafeFileName(Str(args, "name"));

@@ -69,7 +69,7 @@ internal static class Tests
     }
 
     // ============================================================
-    // Local jobs (issue: build, start and the local verbs)
+    // Local jobs: build, start and the local verbs
     // ============================================================
     private static void TestInfo()
     {
